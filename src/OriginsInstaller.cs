@@ -24,7 +24,8 @@ internal sealed class OriginsInstaller : Form
 
     internal OriginsInstaller()
     {
-        installation = new Installation(Root, Source);
+        // ORIGINS_FEED, when set, points the launcher at another update source than Source.
+        installation = new Installation(Root, Environment.GetEnvironmentVariable("ORIGINS_FEED") ?? Source);
         state = new Label();
         detail = new Label();
         primary = new Button();
@@ -177,9 +178,10 @@ internal sealed class OriginsInstaller : Form
 
     void MakeShortcut(string file)
     {
-        Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+        Type shellType;
         // Without the WScript.Shell COM class the shortcut is silently skipped rather than failing
-        // the install.
+        // the install; Mono, which has no COM, throws here instead of returning null.
+        try { shellType = Type.GetTypeFromProgID("WScript.Shell"); } catch (NotImplementedException) { return; }
         if (shellType == null) return;
         dynamic shell = Activator.CreateInstance(shellType);
         dynamic shortcut = shell.CreateShortcut(Path.Combine(
