@@ -6,7 +6,7 @@
 set -eu
 cd "$(dirname "$0")/.."
 sequence=${1:-1} mode=${2:-open} port=${FEED_PORT:-8640}
-for project in src stubs/Publisher stubs/Client; do dotnet build -nologo -v q "$project" >/dev/null; done
+for project in src stubs/Publisher stubs/Client; do dotnet build -nologo -v q "$project"; done
 rm -rf stubs/out && mkdir -p stubs/out/game
 cp stubs/Client/bin/Debug/net48/Raiderz_mc.exe stubs/out/game/
 echo "stand-in file index" > stubs/out/game/fileindex.msf
