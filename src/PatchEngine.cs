@@ -57,7 +57,7 @@ internal sealed class Installation
   {
     Uri u; if (Uri.TryCreate(Feed, UriKind.Absolute, out u) && !u.IsFile)
     {
-      if (u.Scheme != Uri.UriSchemeHttps && !(u.Scheme == "http" && u.Host == "127.0.0.1")) throw new InvalidDataException("The update address must use HTTPS.");
+      if (u.Scheme != Uri.UriSchemeHttps && !(u.Scheme == Uri.UriSchemeHttp && u.Host == "127.0.0.1")) throw new InvalidDataException("The update address must use HTTPS.");
       // Redirects are disabled so a response can only come from the configured address; objects
       // are fetched by hash, not by name.
       HttpWebRequest q = (HttpWebRequest)WebRequest.Create(Feed.TrimEnd('/') + "/" + relative); q.Timeout = 15000; q.ReadWriteTimeout = 120000; q.AllowAutoRedirect = false; q.KeepAlive = false;
