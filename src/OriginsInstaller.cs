@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -18,7 +19,7 @@ internal sealed class OriginsInstaller : Form
     readonly Button primary, refresh;
     readonly ProgressBar progress;
     Release release;
-    System.Collections.Generic.List<GameFile> needed;
+    List<GameFile> needed;
     bool working, installNeeded;
     long lastProgress;
 
@@ -118,7 +119,7 @@ internal sealed class OriginsInstaller : Form
             if (installed != null && (next.Sequence < installed.Sequence ||
                 (next.Sequence == installed.Sequence && !next.Envelope.SequenceEqual(installed.Envelope))))
                 throw new InvalidDataException("This update conflicts with the installed release.");
-            System.Collections.Generic.List<GameFile> missing = await Task.Run(delegate
+            List<GameFile> missing = await Task.Run(delegate
             {
                 return installation.Missing(next, Report);
             });
